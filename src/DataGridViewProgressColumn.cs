@@ -10,14 +10,6 @@ namespace Sample
 
         public DataGridViewProgressColumn() : base(new DataGridViewProgressCell())
         {
-            ProgressBarColor = Color.Green;
-        }
-
-        public override object Clone()
-        {
-            DataGridViewProgressColumn column = (DataGridViewProgressColumn)base.Clone();
-            column.ProgressBarColor = ProgressBarColor;
-            return column;
         }
     }
 
