@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.IO;
+using System.Net;
 using System.Windows.Forms;
 using BUS;
 using System.Threading;
@@ -234,32 +235,43 @@ namespace GUI
 
         private void Download()
         {
-            // This loop runs on the worker thread started by btnDownload_Click and reads and
-            // writes the grid directly.
+            // This loop runs on the worker thread started by btnDownload_Click; it reads and
+            // writes the grid and the button through Invoke, on the UI thread.
             for (int i = 0; i < dataGridView1.RowCount; i++)
             {
-                dataGridView1.Rows[i].Cells[1].Value = "Downloading";
-                // Once past row 6 the grid scrolls so the current row stays in view; for row 9 the
-                // first shown row is 3.
-                if (i > 6)
+                string code = null;
+                Invoke((MethodInvoker)delegate
                 {
-                    dataGridView1.FirstDisplayedScrollingRowIndex = i - 6;//di chuyen tu dong
-                    dataGridView1.Refresh();
-                }
-                Downloader.DownloadStockData(dataGridView1.Rows[i].Cells[0].Value.ToString());
-                dataGridView1.Rows[i].Cells[1].Value = "Finished";
-                // The progress cell holds Downloader.iProcess read after DownloadStockData
-                // returns; a value of 0 overrides "Finished" with "Fail".
-                dataGridView1.Rows[i].Cells[2].Value = Downloader.iProcess;
-                if (Downloader.iProcess == 0)
+                    dataGridView1.Rows[i].Cells[1].Value = "Downloading";
+                    // Once past row 6 the grid scrolls so the current row stays in view; for row 9 the
+                    // first shown row is 3.
+                    if (i > 6)
+                    {
+                        dataGridView1.FirstDisplayedScrollingRowIndex = i - 6;//di chuyen tu dong
+                        dataGridView1.Refresh();
+                    }
+                    code = dataGridView1.Rows[i].Cells[0].Value.ToString();
+                });
+                Downloader.DownloadStockData(code);
+                Invoke((MethodInvoker)delegate
                 {
-                    dataGridView1.Rows[i].Cells[1].Value = "Fail";
-                }
+                    dataGridView1.Rows[i].Cells[1].Value = "Finished";
+                    // The progress cell holds Downloader.iProcess read after DownloadStockData
+                    // returns; a value of 0 overrides "Finished" with "Fail".
+                    dataGridView1.Rows[i].Cells[2].Value = Downloader.iProcess;
+                    if (Downloader.iProcess == 0)
+                    {
+                        dataGridView1.Rows[i].Cells[1].Value = "Fail";
+                    }
+                });
             }
-            dataGridView1.ScrollBars = ScrollBars.Both;
-            btnDownload.Enabled = true;
-            // Completed files are moved only after every row has been processed.
-            MoveFile();
+            Invoke((MethodInvoker)delegate
+            {
+                dataGridView1.ScrollBars = ScrollBars.Both;
+                btnDownload.Enabled = true;
+                // Completed files are moved only after every row has been processed.
+                MoveFile();
+            });
         }
 
         public void MoveFile()
@@ -272,11 +284,6 @@ namespace GUI
                 // it is.
                 if (int.Parse(dataGridView1.Rows[i].Cells[2].Value.ToString()) == 100 && File.Exists(ProgramInfo.DownloadFile()))
                 {
-                    //kiem tra tap tin xem ton tai hay chua
-                    if (File.Exists(ProgramInfo.RawFile()))
-                    {
-                        File.Delete(ProgramInfo.RawFile());
-                    }
                     try
                     {
                         //kiem tra xem file tai ve khac ga dung dang ghi hay chua
@@ -284,9 +291,17 @@ namespace GUI
                         {
                             s1.Close();
                         }
+                        //kiem tra tap tin xem ton tai hay chua
+                        if (File.Exists(ProgramInfo.RawFile()))
+                        {
+                            File.Delete(ProgramInfo.RawFile());
+                        }
                         File.Move(ProgramInfo.DownloadFile(), ProgramInfo.RawFile());
                     }
-                    catch (Exception) { }
+                    catch (Exception)
+                    {
+                        dataGridView1.Rows[i].Cells[1].Value = "Fail";
+                    }
                 }
                 // Rows left at "Downloading" or "Waiting" were never finished, so after an early
                 // stop they are marked "Stop".
@@ -373,7 +388,17 @@ namespace GUI
 
         public void RefreshHOSEStock()
         {
-            string[] code = Downloader.GetHOSEStock();
+            string[] code;
+            try
+            {
+                code = Downloader.GetHOSEStock();
+            }
+            catch (WebException)
+            {
+                // The server can't be reached: the list file is kept and shown again.
+                isLoad = true;
+                return;
+            }
             string result = "";
             for (int i = 0; i < code.Length;i++)
             {

@@ -122,6 +122,15 @@ public class JobTests : IClassFixture<StandIn>, IDisposable
         string[] codes = File.ReadAllLines(Path.Combine(StandIn.Www, "HOSE.txt"));
         Wait(() => Column("dataGridView2", 1) == string.Join(",", codes));
         Assert.Equal(string.Join("\r\n", codes) + "\r\n", File.ReadAllText(ProgramInfo.HOSEStockFile()));
+        // A server that refuses the connection leaves the list file as it was, shown again.
+        string server = ProgramInfo.StockServer;
+        TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        closed.Stop();
+        ProgramInfo.StockServer = "http://127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port + "/";
+        Find<Button>("btnRefreshStockID").PerformClick();
+        Wait(() => Column("dataGridView2", 1) == string.Join(",", codes));
+        ProgramInfo.StockServer = server;
     }
 
     [Fact]
@@ -167,8 +176,13 @@ public class JobTests : IClassFixture<StandIn>, IDisposable
         ProgramInfo.StockID = "BID";
         File.Delete(ProgramInfo.RawFile());
         MoveAndDownload("AAA\r\nZZZ\r\nBID\r\n");
+        // The worker changes the grid and the button only on the UI thread.
+        bool offThread = false;
+        Find<DataGridView>("dataGridView1").CellValueChanged += (sender, e) => offThread |= form.InvokeRequired;
+        Find<Button>("btnDownload").EnabledChanged += (sender, e) => offThread |= form.InvokeRequired;
         Assert.False(Find<Button>("btnDownload").Enabled);
         Wait(() => Find<Button>("btnDownload").Enabled && File.Exists(ProgramInfo.RawFile()));
+        Assert.False(offThread);
         Assert.Equal("Finished,Fail,Finished", Column("dataGridView1", 1));
         Assert.Equal("100,0,100", Column("dataGridView1", 2));
         foreach (string code in new[] { "AAA", "BID" })
